@@ -70,7 +70,7 @@ internal static class LogoBaglantisi
         return yil.Length > 0 ? "SQL Server " + yil : "SQL Server " + surum;
     }
 
-    public static async Task<LogoSonucu> DeneAsync(LogoGirisi g, string veritabani, CancellationToken ct = default)
+    public static async Task<LogoSonucu> DeneAsync(LogoGirisi g, string? veritabani, CancellationToken ct = default)
     {
         await using var c = new SqlConnection(Baglanti(g, "master").ConnectionString);
         await c.OpenAsync(ct);
