@@ -54,7 +54,7 @@ internal sealed class MevcutKurulum
         };
     }
 
-    // Dosya yoksa ya da bozuksa null.
+    // Dosya yoksa null; bozuksa boş nesne (dosya yine de var sayılır).
     private static JsonNode? Oku(string yol)
     {
         if (!File.Exists(yol)) return null;
