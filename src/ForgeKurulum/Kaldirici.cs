@@ -101,24 +101,24 @@ internal static class Kaldirici
         }
 
         // 5) Program dosyaları — .eski ve .yeni klasörleri de silinir.
-        var tutamsiz = true;
-        var benDizin = Environment.ProcessPath;
-        bool bendeYasiyorum = benDizin is not null && benDizin.StartsWith(Yerler.ProgramDizini.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
-        if (bendeYasiyorum) // çalışan dosya TEMP'e taşınır ve yeniden başlatmada silinir
+        var hepsiSilindi = true;
+        var calisanDosya = Environment.ProcessPath;
+        bool programDizinindeCalisiyor = calisanDosya is not null && calisanDosya.StartsWith(Yerler.ProgramDizini.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+        if (programDizinindeCalisiyor) // çalışan dosya TEMP'e taşınır ve yeniden başlatmada silinir
         {
             try
             {
                 var gecici = Path.Combine(Path.GetTempPath(), $"WelsaNexForgeKaldir-{Guid.NewGuid():N}.exe");
-                File.Move(benDizin!, gecici);
+                File.Move(calisanDosya!, gecici);
                 Sistem.YenidenBaslatmadaSil(gecici);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
         foreach (var hedef in new[] { Yerler.ProgramDizini, Yerler.ProgramDizini + ".eski", Yerler.ProgramDizini + ".yeni" })
         {
-            if (Directory.Exists(hedef)) tutamsiz &= Sistem.KlasorSil(hedef, yaz, 6);
+            if (Directory.Exists(hedef)) hepsiSilindi &= Sistem.KlasorSil(hedef, yaz, 6);
         }
-        yaz(tutamsiz ? "Program dosyaları silindi: " + Yerler.ProgramDizini
+        yaz(hepsiSilindi ? "Program dosyaları silindi: " + Yerler.ProgramDizini
                      : "Bazı program dosyaları yeniden başlatmada silinecek");
 
         // 6) Ayarlar ve günlükler — yalnız veriyi silme seçilince.
@@ -126,7 +126,7 @@ internal static class Kaldirici
         {
             if (Directory.Exists(Yerler.VeriDizini))
             {
-                tutamsiz &= Sistem.KlasorSil(Yerler.VeriDizini, yaz, 6);
+                hepsiSilindi &= Sistem.KlasorSil(Yerler.VeriDizini, yaz, 6);
                 yaz("Ayarlar ve işlem günlükleri silindi: " + Yerler.VeriDizini);
             }
         }
@@ -134,6 +134,6 @@ internal static class Kaldirici
         {
             yaz("Ayarlar ve işlem günlükleri duruyor: " + Yerler.VeriDizini);
         }
-        return tutamsiz;
+        return hepsiSilindi;
     }
 }

@@ -263,7 +263,7 @@ internal static class LogoBaglantisi
                     if (anahtarAdi is not null)
                     {
                         using var tcp = ana.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\" + anahtarAdi + @"\MSSQLServer\SuperSocketNetLib\Tcp");
-                        if (tcp?.GetValue("Enabled") is int dep) aktif = dep != 0;
+                        if (tcp?.GetValue("Enabled") is int etkin) aktif = etkin != 0;
                         using var ip = tcp?.OpenSubKey("IPAll");
                         port = (ip?.GetValue("TcpPort") as string)?.Split(',')[0].Trim();
                     }

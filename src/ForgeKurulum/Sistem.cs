@@ -183,7 +183,7 @@ static class Sistem
 
     public static int SurecleriKapat(string dizin, string ad, Action<string> ayrinti)
     {
-        string onu = dizin.TrimEnd('\\') + "\\";
+        string onek = dizin.TrimEnd('\\') + "\\";
         int kapatilan = 0;
         foreach (var surec in Process.GetProcessesByName(ad))
         {
@@ -197,7 +197,7 @@ static class Sistem
                     try { Process.EnterDebugMode(); } catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException) { }
                     yol = SurecYolu(surec.Id);
                 }
-                if (yol is null || !yol.StartsWith(onu, StringComparison.OrdinalIgnoreCase)) continue;
+                if (yol is null || !yol.StartsWith(onek, StringComparison.OrdinalIgnoreCase)) continue;
                 try
                 {
                     surec.Kill();
@@ -216,13 +216,13 @@ static class Sistem
 
     public static bool SurecVar(string dizin, string ad)
     {
-        string onu = dizin.TrimEnd('\\') + "\\";
+        string onek = dizin.TrimEnd('\\') + "\\";
         foreach (var surec in Process.GetProcessesByName(ad))
         {
             using (surec)
             {
                 var yol = SurecYolu(surec.Id);
-                if (yol is not null && yol.StartsWith(onu, StringComparison.OrdinalIgnoreCase)) return true;
+                if (yol is not null && yol.StartsWith(onek, StringComparison.OrdinalIgnoreCase)) return true;
             }
         }
         return false;
@@ -313,9 +313,9 @@ static class Sistem
 
         Guid siid = new("4C96BE40-915C-11CF-99D3-00AA004AE837"), iid = typeof(IShellBrowser).GUID;
         Marshal.ThrowExceptionForHR(((IServiceProvider)pdisp).QueryService(ref siid, ref iid, out object gezgin));
-        Marshal.ThrowExceptionForHR(((IShellBrowser)gezgin).QueryActiveShellView(out IShellView kabuk_gorunum));
+        Marshal.ThrowExceptionForHR(((IShellBrowser)gezgin).QueryActiveShellView(out IShellView kabukGorunumu));
         Guid iidGovde = new("00020400-0000-0000-C000-000000000046");
-        Marshal.ThrowExceptionForHR(kabuk_gorunum.GetItemObject(0, ref iidGovde, out object govde));
+        Marshal.ThrowExceptionForHR(kabukGorunumu.GetItemObject(0, ref iidGovde, out object govde));
         dynamic d = govde;
         return d.Application;
     }
