@@ -1,5 +1,3 @@
-using System.Text.Json.Nodes;
-
 namespace ForgeKurulum;
 
 /// <summary>Kurulum günlüğü — veri dizinindeki gunluk\kurulum.log dosyasına yazar.</summary>
@@ -25,7 +23,7 @@ internal static class KurulumGunlugu
                 $"---- {DateTime.Now:yyyy-MM-dd HH:mm:ss}  {baslik} · {Environment.UserDomainName}\\{Environment.UserName} · kurulum programı {Program.Surum}",
             };
             tumu.AddRange(satirlar);
-            File.AppendAllLines(Yol, tumu.ToArray(), new System.Text.UTF8Encoding(false));
+            File.AppendAllLines(Yol, tumu, new System.Text.UTF8Encoding(false));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or KurulumHatasi or SystemException) { }
     }

@@ -207,9 +207,8 @@ internal static class LogoBaglantisi
 
         int? port = null;
 
-        var v = System.Globalization.CultureInfo.InvariantCulture;
         var vi = sunucu.LastIndexOf(',');
-        if (vi > 0 && int.TryParse(sunucu[(vi + 1)..].Trim(), System.Globalization.NumberStyles.None, v, out var p) && p is > 0 and < 65536)
+        if (vi > 0 && int.TryParse(sunucu[(vi + 1)..].Trim(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var p) && p is > 0 and < 65536)
         {
             port = p;
             sunucu = sunucu[..vi].Trim();

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 
@@ -50,10 +49,9 @@ static class Sistem
 
     static dynamic KokKlasor()
     {
-        var zamanlayici = Activator.CreateInstance(
+        dynamic z = Activator.CreateInstance(
             Type.GetTypeFromProgID("Schedule.Service")
             ?? throw new KurulumHatasi("Görev Zamanlayıcı'ya erişilemiyor."))!;
-        dynamic z = zamanlayici;
         z.Connect();
         return z.GetFolder("\\");
     }

@@ -1,9 +1,3 @@
-using System.Net.Http.Headers;
-using System.Security.Principal;
-using System.Text.Json;
-using Microsoft.Data.SqlClient;
-using Microsoft.Win32;
-
 namespace ForgeKurulum;
 
 internal sealed record SqlOrnegi(string Ad, string Adres, bool TcpAcik);
