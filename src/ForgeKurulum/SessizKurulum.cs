@@ -40,7 +40,7 @@ internal static class SessizKurulum {
             Yaz($"WelsaNex Forge {paket.Surum} çalışıyor. Yönetim paneli: http://localhost:{ayar.Port} · API: http://{Environment.MachineName}:{ayar.Port}/api/v1");
             Yaz("Lisans denetleniyor (en çok 60 sn)…");
             var lisans = LisansDenetimi.BekleAsync(ayar.Port, TimeSpan.FromSeconds(60), CancellationToken.None).GetAwaiter().GetResult();
-            Yaz(lisans.Etkin == true ? "Lisans etkin." : "UYARI: Lisans doğrulanamadı — anahtarı Forge panelinde Ayarlar › Lisans'tan yeniden girebilirsiniz." + (lisans.Mesaj?.Length > 0 ? " (" + lisans.Mesaj + ")" : ""));
+            Yaz(lisans.Etkin == true ? "Lisans etkin." : "UYARI: " + LisansDenetimi.DogrulanamadiMetni + (lisans.Mesaj?.Length > 0 ? " (" + lisans.Mesaj + ")" : ""));
             return 0;
         } catch (Exception ex) {
             Yaz("HATA: " + ex.Message + (ex is KurulumHatasi { Ipucu: { } ipucu } ? " " + ipucu : ""));
